@@ -47,8 +47,8 @@ public class ListenerTest
             foreach (string message in new[] { "<13>first message", "<14>second message" })
             {
                 sender.Send(Encoding.ASCII.GetBytes(message), "127.0.0.1", 514);
-                string line = "\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d:\\d\\d :: " + Regex.Escape(message);
-                WaitFor(readLog, "^" + line + "\r?$");
+                string line = "^\\d{4}-\\d\\d-\\d\\d \\d\\d:\\d\\d:\\d\\d:\\d\\d :: " + Regex.Escape(message) + "\r?$";
+                WaitFor(readLog, line);
                 WaitFor(readConsole, line);
             }
         }
